@@ -1,0 +1,197 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Reflection;
+using UnityEngine;
+
+namespace GameLoader
+{
+    public class GameLog
+    {
+        private const string STR_INFO = "INFO";
+        private const string STR_DEBUG = "DEBUG";
+        internal const string STR_WARIN = "WARNING";
+        internal const string STR_ERROR = "ERROR";
+        internal const string STR_EXCEPT = "EXCEPT";
+        private LogWrite logWrite;
+        private List<LogLevel> levelList;
+        public bool isCloseReport;
+
+        public GameLog(LogOutputWay outputWay, string persistentDataPath)
+        {
+            this.levelList = new List<LogLevel>();
+            this.logWrite = new LogWrite(outputWay, persistentDataPath);
+            Application.RegisterLogCallbackThreaded(new Application.LogCallback(this.ProcessExceptionReport));
+        }
+
+        public void AddLevel(LogLevel level)
+        {
+            if (level == LogLevel.ALL)
+            {
+                for (int index = 1; index < 6; ++index)
+                    this.Add((LogLevel)index);
+            }
+            else
+                this.Add(level);
+        }
+
+        private void Add(LogLevel level)
+        {
+            if (level > LogLevel.NONE && this.levelList.IndexOf(level) == -1)
+                this.levelList.Add(level);
+        }
+
+        public void AddLevel(string strLevel)
+        {
+            if (string.IsNullOrEmpty(strLevel))
+                return;
+            switch (strLevel)
+            {
+                case "INFO":
+                    this.AddLevel(LogLevel.INFO);
+                    break;
+                case "DEBUG":
+                    this.AddLevel(LogLevel.DEBUG);
+                    break;
+                case "WARNING":
+                    this.AddLevel(LogLevel.WARIN);
+                    break;
+                case "ERROR":
+                    this.AddLevel(LogLevel.ERROR);
+                    break;
+                case "EXCEPT":
+                    this.AddLevel(LogLevel.EXCEPT);
+                    break;
+            }
+        }
+
+        public void Clear()
+        {
+            this.levelList.Clear();
+        }
+
+        public void Debug(string log)
+        {
+            string stackInfo = this.GetStackInfo(2, false);
+            this.Write(LogLevel.DEBUG, "DEBUG", log, stackInfo);
+        }
+
+        public void Info(string log)
+        {
+            string stackInfo = this.GetStackInfo(2, false);
+            this.Write(LogLevel.INFO, "INFO", log, stackInfo);
+        }
+
+        public void Warin(string log)
+        {
+            string stackInfo = this.GetStackInfo(2, false);
+            this.Write(LogLevel.WARIN, "WARNING", log, stackInfo);
+        }
+
+        public void Error(string log)
+        {
+            string stackInfo = this.GetStackInfo(2, false);
+            this.Write(LogLevel.ERROR, "ERROR", log, stackInfo);
+        }
+
+        public void Except(Exception ex)
+        {
+            string stackInfo = this.GetStackInfo(2, false);
+            this.Write(LogLevel.EXCEPT, "EXCEPT", "message:" + ex.Message + "\nreason:" + ex.StackTrace, stackInfo);
+        }
+
+        public void Write(int logLevel, string log, Exception ex)
+        {
+            LogLevel leve = (LogLevel)logLevel;
+            string strLevel = string.Empty;
+            switch (leve)
+            {
+                case LogLevel.DEBUG:
+                    strLevel = "DEBUG";
+                    break;
+                case LogLevel.INFO:
+                    strLevel = "INFO";
+                    break;
+                case LogLevel.WARIN:
+                    strLevel = "WARNING";
+                    break;
+                case LogLevel.ERROR:
+                    strLevel = "ERROR";
+                    break;
+                case LogLevel.EXCEPT:
+                    strLevel = "EXCEPT";
+                    break;
+            }
+
+            if (ex != null)
+                log = log + "\nmessage:" + ex.Message + "\nreason:" + ex.StackTrace;
+            this.Write(leve, strLevel, log, this.GetStackInfo(4, true));
+        }
+
+        private void Write(LogLevel leve, string strLevel, string log, string trackInfo)
+        {
+            if (!this.levelList.Contains(leve))
+                return;
+            this.logWrite.write(trackInfo, strLevel, log);
+        }
+
+        private void SysLogWrite(LogLevel leve, string strLevel, string log)
+        {
+            string stackInfo = this.GetStackInfo(2, false);
+            this.Write(leve, strLevel, log, stackInfo);
+        }
+
+        private string GetStackInfo(int index = 2, bool isPrint = false)
+        {
+            StackTrace stackTrace = new StackTrace();
+            StackFrame frame = stackTrace.GetFrame(index);
+            if (frame == null)
+                return string.Empty;
+            MethodBase method = frame.GetMethod();
+            return string.Format("{0}-{1}(): ", (object)method.ReflectedType.FullName, (object)method.Name);
+        }
+
+        private void ProcessExceptionReport(string message, string stackTrace, LogType type)
+        {
+            if (this.isCloseReport || message.IndexOf("Failed to get pixels of splat texture") != -1)
+                return;
+            
+            LogLevel leve = LogLevel.DEBUG;
+            switch (type)
+            {
+                case LogType.Error:
+                    leve = LogLevel.ERROR;
+                    break;
+                case LogType.Exception:
+                    leve = LogLevel.EXCEPT;
+                    break;
+            }
+
+            if (leve != LogLevel.ERROR && leve != LogLevel.EXCEPT)
+                return;
+            string strLevel = "SYS_" + (object)leve;
+            string log = "message:" + message + "\nreason:" + stackTrace;
+            this.SysLogWrite(leve, strLevel, log);
+        }
+
+        public void close()
+        {
+            if (this.logWrite == null)
+                return;
+            this.logWrite.close();
+        }
+
+        public LogOutputWay outputWay
+        {
+            get { return this.logWrite == null ? LogOutputWay.CONSLE : this.logWrite.outputWay; }
+            set
+            {
+                if (this.logWrite == null)
+                    return;
+                this.logWrite.outputWay = value;
+            }
+        }
+
+        public static GameLog instance;
+    }
+}

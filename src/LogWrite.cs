@@ -1,0 +1,150 @@
+using System;
+using System.IO;
+using System.Text;
+using UnityEngine;
+
+namespace GameLoader
+{
+    internal class LogWrite
+    {
+        private const int fileMaxSize = 5242880;
+        private string curDay;
+        private static readonly object locker = new object();
+        private string saveLogDir;
+        private FileStream fileStream;
+        private StreamWriter streamWriter;
+        public LogOutputWay outputWay = LogOutputWay.CONSLE;
+        private int fileNo = 1;
+        private string persistentDataPath;
+
+        public LogWrite(LogOutputWay outputWay, string persistentDataPath)
+        {
+            this.outputWay = outputWay;
+            this.persistentDataPath = persistentDataPath;
+            this.curDay = DateTime.Now.ToString("yyyyMMdd");
+            if (Application.platform == RuntimePlatform.WindowsPlayer)
+                this.saveLogDir = Application.streamingAssetsPath.Replace("StreamingAssets", "") + "/RunResource/Log/";
+            else if (Application.isEditor) 
+            {
+                string path = Application.streamingAssetsPath.Replace("\\", "/").Replace("/Assets/StreamingAssets", "");
+                int index = path.LastIndexOf("/");
+                string directoryName = path.Substring(index);
+                path = path.Substring(0, index);
+                index = path.LastIndexOf("/");
+                string floderName = "Default";
+                if (index > -1)
+                {
+                    floderName = path.Substring(index);
+                }
+                this.saveLogDir = persistentDataPath + floderName + "/" + directoryName + "/RunResource/Log/";
+            }
+            else
+                this.saveLogDir = persistentDataPath + "/RunResource/Log/";
+            if (outputWay != LogOutputWay.FILE && outputWay != LogOutputWay.ALL)
+                return;
+            this.create(this.curDay, this.fileNo);
+        }
+
+        public void write(string name, string level, string log)
+        {
+            if (string.IsNullOrEmpty(log))
+                return;
+            StringBuilder stringBuilder = new StringBuilder();
+            stringBuilder.Remove(0, stringBuilder.Length);
+            stringBuilder.Append("[" + level + "]");
+            stringBuilder.Append("[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + "]");
+            stringBuilder.Append("[" + name + "]");
+            stringBuilder.Append(" " + log);
+            if (this.outputWay == LogOutputWay.CONSLE || this.outputWay == LogOutputWay.ALL)
+            {
+                if (level.Equals("ERROR") || level.Equals("EXCEPT"))
+                    Debug.LogError((object)stringBuilder);
+                else if (level.Equals("WARNING"))
+                    Debug.LogWarning((object)stringBuilder);
+                else
+                    Debug.Log((object)stringBuilder);
+            }
+
+            if (this.outputWay != LogOutputWay.FILE && this.outputWay != LogOutputWay.ALL || this.streamWriter == null)
+                return;
+            this.streamWriter.WriteLine((object)stringBuilder);
+            this.streamWriter.Flush();
+        }
+
+        public void close()
+        {
+            lock (LogWrite.locker)
+            {
+                if (this.streamWriter != null)
+                {
+                    this.streamWriter.Close();
+                    this.streamWriter.Dispose();
+                }
+
+                if (this.fileStream != null)
+                {
+                    this.fileStream.Close();
+                    this.fileStream.Dispose();
+                }
+
+                this.fileStream = (FileStream)null;
+                this.streamWriter = (StreamWriter)null;
+            }
+        }
+
+        private void create(string curDate, int no)
+        {
+            string path = (string)null;
+            try
+            {
+                this.saveLogDir = this.saveLogDir.Replace("\\", "/");
+                Debug.Log((object)("[LogWrite-create()] Application.persistentDataPath=" + Application.persistentDataPath));
+                Debug.Log((object)("[LogWrite-create()] localPersistentDataPath=" + this.persistentDataPath));
+                Debug.Log((object)("[LogWrite-create()] saveLogDir=" + this.saveLogDir));
+                string directoryName = Path.GetDirectoryName(this.saveLogDir);
+                Debug.Log((object)("[LogWrite-create()] logDir=" + directoryName));
+                if (!Directory.Exists(directoryName))
+                    Directory.CreateDirectory(directoryName);
+                string str = DateTime.Now.ToString("yyyyMMdd");
+                if (!str.Equals(curDate))
+                {
+                    this.curDay = str;
+                    this.fileNo = 1;
+                }
+
+                path = this.saveLogDir + "log_" + this.curDay + ".log";
+                Debug.Log((object)("[LogWrite-create()] logFilePath=" + path));
+                this.fileStream = new FileStream(path, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
+                this.streamWriter = new StreamWriter((Stream)this.fileStream);
+            }
+            catch (Exception ex)
+            {
+                Debug.LogError((object)string.Format("[LogWrite-create()] logFilePath={0},message:{1},reason:{2}",
+                    (object)path, (object)ex.Message, (object)ex.StackTrace));
+            }
+        }
+
+        private int getMaxFileNo(string date)
+        {
+            if (!Directory.Exists(this.saveLogDir))
+                return 1;
+            int startIndex = -1;
+            string path2 = (string)null;
+            foreach (string file in Directory.GetFiles(this.saveLogDir))
+            {
+                path2 = Path.GetFileName(file);
+                startIndex = path2.LastIndexOf(".");
+                if (startIndex != 1)
+                {
+                    path2 = path2.Substring(0, startIndex);
+                    string[] strArray = path2.Split('_');
+                    if (strArray != null && strArray.Length == 3 && strArray[1].Equals(date) &&
+                        int.Parse(strArray[2]) > this.fileNo)
+                        this.fileNo = int.Parse(strArray[2]);
+                }
+            }
+
+            return this.fileNo;
+        }
+    }
+}
