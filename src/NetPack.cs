@@ -41,7 +41,7 @@ namespace GameLoader
         {
             if (stream == null)
                 return;
-            stream.Position = 0;
+            stream.Position = index;
         }
 
         public int GetPosition()

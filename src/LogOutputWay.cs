@@ -1,0 +1,9 @@
+namespace GameLoader
+{
+    public enum LogOutputWay
+    {
+        CONSLE,
+        FILE,
+        ALL
+    }
+}
