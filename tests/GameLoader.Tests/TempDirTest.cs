@@ -36,12 +36,11 @@ namespace GameLoader.Tests
             return File.ReadAllText(LogFile(dir + "/RunResource/Log/"));
         }
 
-        protected string MakeFile(string relative, string text)
+        protected void MakeFile(string relative, string text)
         {
             string path = Path.Combine(dir, relative);
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             File.WriteAllText(path, text);
-            return path;
         }
 
         public void Dispose()
