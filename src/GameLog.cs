@@ -189,6 +189,7 @@ namespace GameLoader
                 if (this.logWrite == null)
                     return;
                 this.logWrite.outputWay = value;
+                this.logWrite.open();
             }
         }
 

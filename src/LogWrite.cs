@@ -65,10 +65,22 @@ namespace GameLoader
                     Debug.Log((object)stringBuilder);
             }
 
-            if (this.outputWay != LogOutputWay.FILE && this.outputWay != LogOutputWay.ALL || this.streamWriter == null)
-                return;
-            this.streamWriter.WriteLine((object)stringBuilder);
-            this.streamWriter.Flush();
+            lock (LogWrite.locker)
+            {
+                if (this.outputWay != LogOutputWay.FILE && this.outputWay != LogOutputWay.ALL || this.streamWriter == null)
+                    return;
+                this.streamWriter.WriteLine((object)stringBuilder);
+                this.streamWriter.Flush();
+            }
+        }
+
+        public void open()
+        {
+            lock (LogWrite.locker)
+            {
+                if ((this.outputWay == LogOutputWay.FILE || this.outputWay == LogOutputWay.ALL) && this.streamWriter == null)
+                    this.create(this.curDay, this.fileNo);
+            }
         }
 
         public void close()

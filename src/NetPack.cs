@@ -84,7 +84,7 @@ namespace GameLoader
             return IPAddress.NetworkToHostOrder(reader.ReadInt32());
         }
 
-        public double ReadLong()
+        public long ReadLong()
         {
             return IPAddress.NetworkToHostOrder(reader.ReadInt64());
         }
@@ -130,9 +130,9 @@ namespace GameLoader
             writer.Write(IPAddress.HostToNetworkOrder(v));
         }
 
-        public void WriteLong(double v)
+        public void WriteLong(long v)
         {
-            writer.Write(IPAddress.HostToNetworkOrder((long)v));
+            writer.Write(IPAddress.HostToNetworkOrder(v));
         }
 
         public void WriteLongString(String str)

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading.Tasks;
 using UnityEngine;
 using Xunit;
 
@@ -10,7 +11,9 @@ namespace GameLoader.Tests
         [Fact]
         public void OnlyAddedLevelsReachTheFile()
         {
-            GameLog log = GameLog.instance;
+            GameLog.instance.close();
+            GameLog log = GameLog.instance = new GameLog(LogOutputWay.CONSLE, dir);
+            log.outputWay = LogOutputWay.FILE;
             log.Clear();
             log.AddLevel(LogLevel.INFO);
             log.AddLevel("WARNING");
@@ -34,6 +37,18 @@ namespace GameLoader.Tests
             Assert.DoesNotContain("debug-text", text);
             Assert.DoesNotContain("after-clear", text);
             Assert.Equal(2, text.Split("[INFO]").Length);
+        }
+
+        [Fact]
+        public void LinesFromSeveralThreadsAllReachTheFile()
+        {
+            Parallel.For(0, 4, t =>
+            {
+                for (int i = 0; i < 1000; i++)
+                    GameLog.instance.Info("thread-line");
+            });
+
+            Assert.Equal(4000, ReadLog().Split("thread-line").Length - 1);
         }
 
         [Fact]

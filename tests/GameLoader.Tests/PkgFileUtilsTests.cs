@@ -58,11 +58,14 @@ namespace GameLoader.Tests
             string source = MakeSource();
             string package = Path.Combine(dir, "game.pkg");
             var reports = new List<long>();
+            MakeFile("game.pkg", new string('x', 100000));
 
             PkgFileUtils.CompressDir(source, package);
             PkgFileUtils.DecompressToDir(Path.Combine(dir, "out"), package, (done, total) => reports.Add(total));
 
             Assert.Equal(Tree(source), Tree(Path.Combine(dir, "out")));
+            using (var zip = new ZipFile(package))
+                Assert.Equal(6, zip.Count);
             Assert.Equal(3, reports.Count);
         }
 

@@ -13,7 +13,7 @@ namespace GameLoader.FileSystem.Utils
             int zipLevel = 0,
             bool password = true)
         {
-            FileStream fileStream = new FileStream(outputFilePath, FileMode.OpenOrCreate);
+            FileStream fileStream = new FileStream(outputFilePath, FileMode.Create);
             CompressDir(fileStream, sourcePath, zipLevel, password);
         }
 
