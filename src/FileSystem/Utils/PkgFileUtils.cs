@@ -367,12 +367,14 @@ namespace GameLoader.FileSystem.Utils
 
         public static bool UnpackFiles(string file, string dir)
         {
+            ZipInputStream zipInputStream = null;
+            FileStream fileStream = null;
             try
             {
                 if (!Directory.Exists(dir))
                     Directory.CreateDirectory(dir);
 
-                ZipInputStream zipInputStream = new ZipInputStream((Stream)File.OpenRead(file));
+                zipInputStream = new ZipInputStream((Stream)File.OpenRead(file));
                 ZipEntry nextEntry;
                 while ((nextEntry = zipInputStream.GetNextEntry()) != null)
                 {
@@ -388,7 +390,7 @@ namespace GameLoader.FileSystem.Utils
                         Directory.CreateDirectory(dir + directoryName);
                     if (fileName != string.Empty)
                     {
-                        FileStream fileStream = File.Create(dir + nextEntry.Name);
+                        fileStream = File.Create(dir + nextEntry.Name);
                         int count = 2048;
                         byte[] buffer = new byte[2048];
                         while (true)
@@ -409,6 +411,8 @@ namespace GameLoader.FileSystem.Utils
             }
             catch (Exception ex)
             {
+                fileStream?.Close();
+                zipInputStream?.Close();
                 GameLog.instance.Except(ex);
                 return false;
             }
