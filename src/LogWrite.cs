@@ -40,9 +40,7 @@ namespace GameLoader
             }
             else
                 this.saveLogDir = persistentDataPath + "/RunResource/Log/";
-            if (outputWay != LogOutputWay.FILE && outputWay != LogOutputWay.ALL)
-                return;
-            this.create(this.curDay, this.fileNo);
+            this.open();
         }
 
         public void write(string name, string level, string log)
