@@ -148,7 +148,7 @@ namespace GameLoader
             if (frame == null)
                 return string.Empty;
             MethodBase method = frame.GetMethod();
-            return string.Format("{0}-{1}(): ", (object)method.ReflectedType.FullName, (object)method.Name);
+            return string.Format("{0}-{1}(): ", method.ReflectedType.FullName, method.Name);
         }
 
         private void ProcessExceptionReport(string message, string stackTrace, LogType type)
@@ -169,7 +169,7 @@ namespace GameLoader
 
             if (leve != LogLevel.ERROR && leve != LogLevel.EXCEPT)
                 return;
-            string strLevel = "SYS_" + (object)leve;
+            string strLevel = "SYS_" + leve;
             string log = "message:" + message + "\nreason:" + stackTrace;
             this.SysLogWrite(leve, strLevel, log);
         }

@@ -56,18 +56,18 @@ namespace GameLoader
             if (this.outputWay == LogOutputWay.CONSLE || this.outputWay == LogOutputWay.ALL)
             {
                 if (level.Equals("ERROR") || level.Equals("EXCEPT"))
-                    Debug.LogError((object)stringBuilder);
+                    Debug.LogError(stringBuilder);
                 else if (level.Equals("WARNING"))
-                    Debug.LogWarning((object)stringBuilder);
+                    Debug.LogWarning(stringBuilder);
                 else
-                    Debug.Log((object)stringBuilder);
+                    Debug.Log(stringBuilder);
             }
 
             lock (LogWrite.locker)
             {
                 if (this.outputWay != LogOutputWay.FILE && this.outputWay != LogOutputWay.ALL || this.streamWriter == null)
                     return;
-                this.streamWriter.WriteLine((object)stringBuilder);
+                this.streamWriter.WriteLine(stringBuilder);
                 this.streamWriter.Flush();
             }
         }
@@ -97,22 +97,22 @@ namespace GameLoader
                     this.fileStream.Dispose();
                 }
 
-                this.fileStream = (FileStream)null;
-                this.streamWriter = (StreamWriter)null;
+                this.fileStream = null;
+                this.streamWriter = null;
             }
         }
 
         private void create(string curDate, int no)
         {
-            string path = (string)null;
+            string path = null;
             try
             {
                 this.saveLogDir = this.saveLogDir.Replace("\\", "/");
-                Debug.Log((object)("[LogWrite-create()] Application.persistentDataPath=" + Application.persistentDataPath));
-                Debug.Log((object)("[LogWrite-create()] localPersistentDataPath=" + this.persistentDataPath));
-                Debug.Log((object)("[LogWrite-create()] saveLogDir=" + this.saveLogDir));
+                Debug.Log("[LogWrite-create()] Application.persistentDataPath=" + Application.persistentDataPath);
+                Debug.Log("[LogWrite-create()] localPersistentDataPath=" + this.persistentDataPath);
+                Debug.Log("[LogWrite-create()] saveLogDir=" + this.saveLogDir);
                 string directoryName = Path.GetDirectoryName(this.saveLogDir);
-                Debug.Log((object)("[LogWrite-create()] logDir=" + directoryName));
+                Debug.Log("[LogWrite-create()] logDir=" + directoryName);
                 if (!Directory.Exists(directoryName))
                     Directory.CreateDirectory(directoryName);
                 string str = DateTime.Now.ToString("yyyyMMdd");
@@ -123,14 +123,14 @@ namespace GameLoader
                 }
 
                 path = this.saveLogDir + "log_" + this.curDay + ".log";
-                Debug.Log((object)("[LogWrite-create()] logFilePath=" + path));
+                Debug.Log("[LogWrite-create()] logFilePath=" + path);
                 this.fileStream = new FileStream(path, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
-                this.streamWriter = new StreamWriter((Stream)this.fileStream);
+                this.streamWriter = new StreamWriter(this.fileStream);
             }
             catch (Exception ex)
             {
-                Debug.LogError((object)string.Format("[LogWrite-create()] logFilePath={0},message:{1},reason:{2}",
-                    (object)path, (object)ex.Message, (object)ex.StackTrace));
+                Debug.LogError(string.Format("[LogWrite-create()] logFilePath={0},message:{1},reason:{2}",
+                    path, ex.Message, ex.StackTrace));
             }
         }
 
@@ -139,7 +139,7 @@ namespace GameLoader
             if (!Directory.Exists(this.saveLogDir))
                 return 1;
             int startIndex = -1;
-            string path2 = (string)null;
+            string path2 = null;
             foreach (string file in Directory.GetFiles(this.saveLogDir))
             {
                 path2 = Path.GetFileName(file);

@@ -156,7 +156,7 @@ namespace GameLoader
         {
             if (str != null)
             {
-                int count = System.Text.Encoding.UTF8.GetBytes(str, 0, str.Length, strByteArray, 0);
+                int count = Encoding.UTF8.GetBytes(str, 0, str.Length, strByteArray, 0);
                 WriteShort((short)(count));
                 stream.Write(strByteArray, 0, count);
             }
@@ -171,7 +171,7 @@ namespace GameLoader
             WriteShort((short)(oft - 2));
 
             stream.Position = 0;
-            stream.Read(bytes, 0, (int)oft);
+            stream.Read(bytes, 0, oft);
             stream.Position = oft;
 
             return bytes;

@@ -40,7 +40,7 @@ namespace GameLoader.FileSystem.Utils
                 GameFileSys.Instance.Open();
                 GameFileSys.Instance.GetAndBackUpIndexInfo();
 
-                using (ZipInputStream zipInputStream = new ZipInputStream((Stream)baseInputStream))
+                using (ZipInputStream zipInputStream = new ZipInputStream(baseInputStream))
                 {
                     zipInputStream.Password = CryptoUtils.GetPkgBytesString();
                     ZipEntry nextEntry;
@@ -86,7 +86,7 @@ namespace GameLoader.FileSystem.Utils
                 GameFileSys.Instance.Open();
                 GameFileSys.Instance.GetAndBackUpIndexInfo();
 
-                using (ZipInputStream zipInputStream = new ZipInputStream((Stream)fileStream))
+                using (ZipInputStream zipInputStream = new ZipInputStream(fileStream))
                 {
                     long length = fileStream.Length;
                     zipInputStream.Password = CryptoUtils.GetPkgBytesString();
@@ -112,8 +112,8 @@ namespace GameLoader.FileSystem.Utils
 
                                     if (name.EndsWith(".ogv"))
                                     {
-                                        GameLog.instance.Info(string.Format("===== {0},isOverride={1}", (object)name,
-                                            (object)isOverride));
+                                        GameLog.instance.Info(string.Format("===== {0},isOverride={1}", name,
+                                            isOverride));
                                     }
 
                                     if (!isOverride)
@@ -156,7 +156,7 @@ namespace GameLoader.FileSystem.Utils
                                         if (name.EndsWith(".ogv"))
                                         {
                                             GameLog.instance.Info(string.Format("===== {0},outputPath={1} has output!!!",
-                                                (object)name, (object)path));
+                                                name, path));
                                         }
                                     }
                                 }
@@ -183,7 +183,7 @@ namespace GameLoader.FileSystem.Utils
                 GameFileSys.Instance.Close();
             }
             else
-                GameLog.instance.Error(string.Format("Zip file not exist:{0}", (object)zipFilePath));
+                GameLog.instance.Error(string.Format("Zip file not exist:{0}", zipFilePath));
         }
 
         public static void CompressDir(
@@ -192,7 +192,7 @@ namespace GameLoader.FileSystem.Utils
             int zipLevel,
             bool password = true)
         {
-            sourcePath = System.IO.Path.GetFullPath(sourcePath);
+            sourcePath = Path.GetFullPath(sourcePath);
             int length = string.IsNullOrEmpty(sourcePath)
                 ? Path.GetPathRoot(sourcePath).Length
                 : sourcePath.Length;
@@ -245,7 +245,7 @@ namespace GameLoader.FileSystem.Utils
             Action<long, long> progress,
             bool isOverride = true)
         {
-            targetPath = System.IO.Path.GetFullPath(targetPath);
+            targetPath = Path.GetFullPath(targetPath);
             using (ZipInputStream zipInputStream = new ZipInputStream(source))
             {
                 zipInputStream.Password = CryptoUtils.GetPkgBytesString();
@@ -323,7 +323,7 @@ namespace GameLoader.FileSystem.Utils
                 FastZip fastZip = new FastZip();
                 fastZip.CreateEmptyDirectories = true;
                 fastZip.CreateZip(filename, directory, false, fileFilter);
-                fastZip = (FastZip) null;
+                fastZip = null;
             }
             catch (Exception ex)
             {
@@ -335,7 +335,7 @@ namespace GameLoader.FileSystem.Utils
         {
             MemoryStream memoryStream = new MemoryStream(zipMemory);
             memoryStream.Seek(0L, SeekOrigin.Begin);
-            ZipInputStream zipInputStream = new ZipInputStream((Stream)memoryStream);
+            ZipInputStream zipInputStream = new ZipInputStream(memoryStream);
             ZipEntry nextEntry;
             List<byte> byteList = new List<byte>();
             while ((nextEntry = zipInputStream.GetNextEntry()) != null)
@@ -351,8 +351,8 @@ namespace GameLoader.FileSystem.Utils
                         if (count > 0)
                         {
                             byte[] destinationArray = new byte[count];
-                            Array.Copy((Array)buffer, (Array)destinationArray, count);
-                            byteList.AddRange((IEnumerable<byte>)destinationArray);
+                            Array.Copy(buffer, destinationArray, count);
+                            byteList.AddRange(destinationArray);
                         }
                         else
                             break;
@@ -374,7 +374,7 @@ namespace GameLoader.FileSystem.Utils
                 if (!Directory.Exists(dir))
                     Directory.CreateDirectory(dir);
 
-                zipInputStream = new ZipInputStream((Stream)File.OpenRead(file));
+                zipInputStream = new ZipInputStream(File.OpenRead(file));
                 ZipEntry nextEntry;
                 while ((nextEntry = zipInputStream.GetNextEntry()) != null)
                 {
@@ -436,7 +436,7 @@ namespace GameLoader.FileSystem.Utils
             }
             catch (Exception e)
             {
-                GameLog.instance.Error(string.Format("[HandlerProgress] message={0} [Error]", (object)e.Message));
+                GameLog.instance.Error(string.Format("[HandlerProgress] message={0} [Error]", e.Message));
             }
         }
     }
