@@ -102,9 +102,9 @@ namespace GameLoader
 
         public void Write(int logLevel, string log, Exception ex)
         {
-            LogLevel leve = (LogLevel)logLevel;
+            LogLevel level = (LogLevel)logLevel;
             string strLevel = string.Empty;
-            switch (leve)
+            switch (level)
             {
                 case LogLevel.DEBUG:
                     strLevel = "DEBUG";
@@ -125,20 +125,20 @@ namespace GameLoader
 
             if (ex != null)
                 log = log + "\nmessage:" + ex.Message + "\nreason:" + ex.StackTrace;
-            this.Write(leve, strLevel, log, this.GetStackInfo(4, true));
+            this.Write(level, strLevel, log, this.GetStackInfo(4, true));
         }
 
-        private void Write(LogLevel leve, string strLevel, string log, string trackInfo)
+        private void Write(LogLevel level, string strLevel, string log, string stackInfo)
         {
-            if (!this.levelList.Contains(leve))
+            if (!this.levelList.Contains(level))
                 return;
-            this.logWrite.write(trackInfo, strLevel, log);
+            this.logWrite.write(stackInfo, strLevel, log);
         }
 
-        private void SysLogWrite(LogLevel leve, string strLevel, string log)
+        private void SysLogWrite(LogLevel level, string strLevel, string log)
         {
             string stackInfo = this.GetStackInfo(2, false);
-            this.Write(leve, strLevel, log, stackInfo);
+            this.Write(level, strLevel, log, stackInfo);
         }
 
         private string GetStackInfo(int index = 2, bool isPrint = false)
@@ -156,22 +156,22 @@ namespace GameLoader
             if (this.isCloseReport || message.IndexOf("Failed to get pixels of splat texture") != -1)
                 return;
             
-            LogLevel leve = LogLevel.DEBUG;
+            LogLevel level = LogLevel.DEBUG;
             switch (type)
             {
                 case LogType.Error:
-                    leve = LogLevel.ERROR;
+                    level = LogLevel.ERROR;
                     break;
                 case LogType.Exception:
-                    leve = LogLevel.EXCEPT;
+                    level = LogLevel.EXCEPT;
                     break;
             }
 
-            if (leve != LogLevel.ERROR && leve != LogLevel.EXCEPT)
+            if (level != LogLevel.ERROR && level != LogLevel.EXCEPT)
                 return;
-            string strLevel = "SYS_" + leve;
+            string strLevel = "SYS_" + level;
             string log = "message:" + message + "\nreason:" + stackTrace;
-            this.SysLogWrite(leve, strLevel, log);
+            this.SysLogWrite(level, strLevel, log);
         }
 
         public void close()

@@ -31,12 +31,12 @@ namespace GameLoader
                 string directoryName = path.Substring(index);
                 path = path.Substring(0, index);
                 index = path.LastIndexOf("/");
-                string floderName = "Default";
+                string folderName = "Default";
                 if (index > -1)
                 {
-                    floderName = path.Substring(index);
+                    folderName = path.Substring(index);
                 }
-                this.saveLogDir = persistentDataPath + floderName + "/" + directoryName + "/RunResource/Log/";
+                this.saveLogDir = persistentDataPath + folderName + "/" + directoryName + "/RunResource/Log/";
             }
             else
                 this.saveLogDir = persistentDataPath + "/RunResource/Log/";
@@ -138,16 +138,16 @@ namespace GameLoader
         {
             if (!Directory.Exists(this.saveLogDir))
                 return 1;
-            int startIndex = -1;
-            string path2 = null;
+            int dotIndex = -1;
+            string fileName = null;
             foreach (string file in Directory.GetFiles(this.saveLogDir))
             {
-                path2 = Path.GetFileName(file);
-                startIndex = path2.LastIndexOf(".");
-                if (startIndex != 1)
+                fileName = Path.GetFileName(file);
+                dotIndex = fileName.LastIndexOf(".");
+                if (dotIndex != 1)
                 {
-                    path2 = path2.Substring(0, startIndex);
-                    string[] strArray = path2.Split('_');
+                    fileName = fileName.Substring(0, dotIndex);
+                    string[] strArray = fileName.Split('_');
                     if (strArray != null && strArray.Length == 3 && strArray[1].Equals(date) &&
                         int.Parse(strArray[2]) > this.fileNo)
                         this.fileNo = int.Parse(strArray[2]);

@@ -164,15 +164,15 @@ namespace GameLoader
 
         public byte[] GetSendBytes()
         {
-            short oft = (short)stream.Position;
-            byte[] bytes = new byte[oft];
+            short length = (short)stream.Position;
+            byte[] bytes = new byte[length];
 
             stream.Position = 0;
-            WriteShort((short)(oft - 2));
+            WriteShort((short)(length - 2));
 
             stream.Position = 0;
-            stream.Read(bytes, 0, oft);
-            stream.Position = oft;
+            stream.Read(bytes, 0, length);
+            stream.Position = length;
 
             return bytes;
         }
