@@ -28,7 +28,7 @@ namespace GameLoader
         {
             if (level == LogLevel.ALL)
             {
-                for (int index = 1; index < 6; ++index)
+                for (int index = (int)LogLevel.DEBUG; index < (int)LogLevel.ALL; ++index)
                     this.Add((LogLevel)index);
             }
             else
@@ -47,19 +47,19 @@ namespace GameLoader
                 return;
             switch (strLevel)
             {
-                case "INFO":
+                case STR_INFO:
                     this.AddLevel(LogLevel.INFO);
                     break;
-                case "DEBUG":
+                case STR_DEBUG:
                     this.AddLevel(LogLevel.DEBUG);
                     break;
-                case "WARNING":
+                case STR_WARIN:
                     this.AddLevel(LogLevel.WARIN);
                     break;
-                case "ERROR":
+                case STR_ERROR:
                     this.AddLevel(LogLevel.ERROR);
                     break;
-                case "EXCEPT":
+                case STR_EXCEPT:
                     this.AddLevel(LogLevel.EXCEPT);
                     break;
             }
@@ -73,31 +73,31 @@ namespace GameLoader
         public void Debug(string log)
         {
             string stackInfo = this.GetStackInfo(2, false);
-            this.Write(LogLevel.DEBUG, "DEBUG", log, stackInfo);
+            this.Write(LogLevel.DEBUG, STR_DEBUG, log, stackInfo);
         }
 
         public void Info(string log)
         {
             string stackInfo = this.GetStackInfo(2, false);
-            this.Write(LogLevel.INFO, "INFO", log, stackInfo);
+            this.Write(LogLevel.INFO, STR_INFO, log, stackInfo);
         }
 
         public void Warin(string log)
         {
             string stackInfo = this.GetStackInfo(2, false);
-            this.Write(LogLevel.WARIN, "WARNING", log, stackInfo);
+            this.Write(LogLevel.WARIN, STR_WARIN, log, stackInfo);
         }
 
         public void Error(string log)
         {
             string stackInfo = this.GetStackInfo(2, false);
-            this.Write(LogLevel.ERROR, "ERROR", log, stackInfo);
+            this.Write(LogLevel.ERROR, STR_ERROR, log, stackInfo);
         }
 
         public void Except(Exception ex)
         {
             string stackInfo = this.GetStackInfo(2, false);
-            this.Write(LogLevel.EXCEPT, "EXCEPT", "message:" + ex.Message + "\nreason:" + ex.StackTrace, stackInfo);
+            this.Write(LogLevel.EXCEPT, STR_EXCEPT, "message:" + ex.Message + "\nreason:" + ex.StackTrace, stackInfo);
         }
 
         public void Write(int logLevel, string log, Exception ex)
@@ -107,19 +107,19 @@ namespace GameLoader
             switch (level)
             {
                 case LogLevel.DEBUG:
-                    strLevel = "DEBUG";
+                    strLevel = STR_DEBUG;
                     break;
                 case LogLevel.INFO:
-                    strLevel = "INFO";
+                    strLevel = STR_INFO;
                     break;
                 case LogLevel.WARIN:
-                    strLevel = "WARNING";
+                    strLevel = STR_WARIN;
                     break;
                 case LogLevel.ERROR:
-                    strLevel = "ERROR";
+                    strLevel = STR_ERROR;
                     break;
                 case LogLevel.EXCEPT:
-                    strLevel = "EXCEPT";
+                    strLevel = STR_EXCEPT;
                     break;
             }
 

@@ -55,9 +55,9 @@ namespace GameLoader
             stringBuilder.Append(" " + log);
             if (this.outputWay == LogOutputWay.CONSLE || this.outputWay == LogOutputWay.ALL)
             {
-                if (level.Equals("ERROR") || level.Equals("EXCEPT"))
+                if (level.Equals(GameLog.STR_ERROR) || level.Equals(GameLog.STR_EXCEPT))
                     Debug.LogError(stringBuilder);
-                else if (level.Equals("WARNING"))
+                else if (level.Equals(GameLog.STR_WARIN))
                     Debug.LogWarning(stringBuilder);
                 else
                     Debug.Log(stringBuilder);
