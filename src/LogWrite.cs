@@ -48,7 +48,6 @@ namespace GameLoader
             if (string.IsNullOrEmpty(log))
                 return;
             StringBuilder stringBuilder = new StringBuilder();
-            stringBuilder.Remove(0, stringBuilder.Length);
             stringBuilder.Append("[" + level + "]");
             stringBuilder.Append("[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss:fff") + "]");
             stringBuilder.Append("[" + name + "]");

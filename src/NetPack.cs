@@ -116,7 +116,6 @@ namespace GameLoader
 
         public void WriteBoolean(Boolean b)
         {
-            BitConverter.GetBytes(b);
             writer.Write(b);
         }
 

@@ -323,7 +323,6 @@ namespace GameLoader.FileSystem.Utils
                 FastZip fastZip = new FastZip();
                 fastZip.CreateEmptyDirectories = true;
                 fastZip.CreateZip(filename, directory, false, fileFilter);
-                fastZip = null;
             }
             catch (Exception ex)
             {
